@@ -167,6 +167,19 @@ namespace Earth3D.Tests
 		}
 
 		[Fact]
+		public void F12FillsTheScreenAndGivesBackTheWindow()
+		{
+			using (Form1 form = new Form1())
+			{
+				Rectangle window = form.Bounds;
+				Key(form, Keys.F12);
+				Assert.Equal(Screen.FromControl(form).Bounds.Size, form.ClientSize);
+				Key(form, Keys.F12);
+				Assert.Equal(window, form.Bounds);
+			}
+		}
+
+		[Fact]
 		public void EscapeClosesTheWindow()
 		{
 			Form1 form = new Form1();
