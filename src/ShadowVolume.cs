@@ -23,6 +23,7 @@ namespace Earth3D {
 
 		private Material shadowMaterial = new Material();
 		private Microsoft.DirectX.Vector3 previousLightVector = Microsoft.DirectX.Vector3.Empty;
+		private Mesh previousMesh;
 
 		public ShadowVolume() {
 			shadowMaterial.Emissive = Color.White;
@@ -52,6 +53,7 @@ namespace Earth3D {
 		/// back-buffer size.
 		/// </summary>
 		public void	Reset(Microsoft.DirectX.Direct3D.Device device) {
+			this.Dispose();
 			overlayBuffer = this.CreateBuffer(device);
 		}
 
@@ -82,20 +84,20 @@ namespace Earth3D {
 		}
 
 		/// <summary>
-		/// Rebuilds silhouette quads only when the light, in object space, has changed; a repeated
-		/// call with the same light and rotation keeps the previous volume.
+		/// Rebuilds silhouette quads only when the mesh or the light, in object space, has changed; a
+		/// repeated call with the same mesh, light and rotation keeps the previous volume.
 		/// </summary>
 		public void BuildShadowVolume(Mesh mesh, Vector3 lightVector, Matrix rotationTransform) {
 
 		// transform light vector to account for object rotation
 			Vector4 lv = Vector3.Transform(lightVector,Matrix.Invert(rotationTransform));
 			lightVector = new Vector3(lv.X,lv.Y,lv.Z);
-			// Because a single cache is shared, building for two meshes in turn never skips, since
-			// each call sees the other mesh's light vector only when the vectors differ.
-			if(previousLightVector == lightVector)
+			// The cache is for one mesh: building for another mesh always rebuilds.
+			if(previousLightVector == lightVector && previousMesh == mesh)
 				return;
 
 			previousLightVector = lightVector;
+			previousMesh = mesh;
 
 			numVertices = 0;
 
@@ -296,8 +298,8 @@ namespace Earth3D {
 			device.RenderState.ShadeMode = ShadeMode.Flat;
 
 			device.RenderState.AlphaBlendEnable = true;
-			device.RenderState.AlphaSourceBlend = Blend.Zero;
-			device.RenderState.AlphaDestinationBlend = Blend.One;
+			device.RenderState.SourceBlend = Blend.Zero;
+			device.RenderState.DestinationBlend = Blend.One;
 
 			// Depth-pass counting: front faces increment and back faces decrement where the depth
 			// test passes, so a pixel inside a volume ends with a nonzero count.

@@ -144,8 +144,10 @@ namespace Earth3D.Tests
 		{
 			using (Form1 form = new Form1())
 			{
-				Key(form, Keys.E);
 				Rectangle all = form.ClientRectangle;
+				// The stencil pass leaves the colour as it is: only E shows the volume.
+				Assert.Equal(0, Count(Frame(form), all, Is(Color.White)));
+				Key(form, Keys.E);
 				Assert.True(Count(Frame(form), all, Is(Color.White)) > 0);
 				Assert.Equal(72, Get(Get(form, "shadowVolume"), "numVertices"));
 				Key(form, Keys.S);
@@ -220,10 +222,13 @@ namespace Earth3D.Tests
 					Assert.Equal(vertices[quad + 1].Y, vertices[quad + 4].Y);
 				}
 
-				// The same light keeps the volume without reading the mesh; another light rebuilds it.
-				Call(volume, "BuildShadowVolume", null, new Vector3(0, 0, 1), Matrix.Identity);
+				// The same mesh and light keep the volume; another mesh or another light rebuilds it.
+				vertices[0] = Vector3.Empty;
+				Call(volume, "BuildShadowVolume", Get(form, "mesh1"), new Vector3(0, 0, 1), Matrix.Identity);
+				Assert.Equal(0, vertices[0].Z);
+				Call(volume, "BuildShadowVolume", Get(form, "mesh2"), new Vector3(0, 0, 1), Matrix.Identity);
 				Assert.Equal(0.1, vertices[0].Z, 4);
-				Call(volume, "BuildShadowVolume", Get(form, "mesh1"), new Vector3(1, 0, 0), Matrix.Identity);
+				Call(volume, "BuildShadowVolume", Get(form, "mesh2"), new Vector3(1, 0, 0), Matrix.Identity);
 				Assert.Equal(0.1, vertices[0].X, 4);
 			}
 		}

@@ -1,7 +1,7 @@
 // Stand-in for Managed DirectX (Microsoft.DirectX.Direct3D): a plain device, not a renderer. It keeps a
 // back buffer the size of the window's client area, fills viewports on Clear, outlines the triangles it
 // is given and shows the back buffer on Present. Render states, lights, textures and stencil only keep
-// their values. Only the members that Earth 3D calls.
+// their values, but for a blend that leaves the colour as it is. Only the members that Earth 3D calls.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -95,8 +95,6 @@ namespace Microsoft.DirectX.Direct3D
 		public ShadeMode ShadeMode { get; set; }
 		public Cull CullMode { get; set; }
 		public bool AlphaBlendEnable { get; set; }
-		public Blend AlphaSourceBlend { get; set; }
-		public Blend AlphaDestinationBlend { get; set; }
 		public Blend SourceBlend { get; set; }
 		public Blend DestinationBlend { get; set; }
 		public bool StencilEnable { get; set; }
@@ -148,15 +146,23 @@ namespace Microsoft.DirectX.Direct3D
 		{
 			window = renderWindow;
 			MakeBackBuffer();
-			window.Resize += delegate
+			window.Resize += OnResize;
+		}
+
+		void OnResize(object sender, EventArgs e)
+		{
+			if (window.ClientSize.Width > 0 && window.ClientSize.Height > 0 && window.ClientSize != backBuffer.Size)
 			{
-				if (window.ClientSize.Width > 0 && window.ClientSize.Height > 0 && window.ClientSize != backBuffer.Size)
-				{
-					MakeBackBuffer();
-					if (DeviceReset != null)
-						DeviceReset(this, EventArgs.Empty);
-				}
-			};
+				MakeBackBuffer();
+				if (DeviceReset != null)
+					DeviceReset(this, EventArgs.Empty);
+			}
+		}
+
+		public void Dispose()
+		{
+			window.Resize -= OnResize;
+			backBuffer.Dispose();
 		}
 
 		public event EventHandler DeviceReset;
@@ -219,12 +225,12 @@ namespace Microsoft.DirectX.Direct3D
 
 		/// <summary>
 		/// Outlines a triangle list by World x View x Projection in the material's colour. A triangle
-		/// reaching in front of the near plane is left out; while the stencil is on, a draw only counts
-		/// into the stencil, so nothing is outlined.
+		/// reaching in front of the near plane is left out. A draw blended with Zero and One leaves the
+		/// colour as it is, so nothing is outlined.
 		/// </summary>
 		internal void Outline(IList<Vector3> triangles)
 		{
-			if (RenderState.StencilEnable)
+			if (RenderState.AlphaBlendEnable && RenderState.SourceBlend == Blend.Zero && RenderState.DestinationBlend == Blend.One)
 				return;
 			Matrix wvp = Transform.World * Transform.View * Transform.Projection;
 			Color color = Material.Diffuse.IsEmpty ? Material.Emissive : Material.Diffuse;

@@ -52,6 +52,7 @@ namespace Microsoft.DirectX.Direct3D
 	{
 		internal Texture(Image image) { Image = image; }
 		internal Image Image { get; }
+		public void Dispose() { Image.Dispose(); }
 	}
 
 	public static class TextureLoader
@@ -82,6 +83,7 @@ namespace Microsoft.DirectX.Direct3D
 		readonly System.Drawing.Font font;
 
 		public Font(Device device, System.Drawing.Font font) { this.device = device; this.font = font; }
+		public void Dispose() { }
 
 		/// <summary>
 		/// Writes the text at a point of the device's current viewport.
@@ -113,6 +115,7 @@ namespace Microsoft.DirectX.Direct3D
 		public Array LockIndexBuffer(Type typeIndex, LockFlags flags, int[] ranks) { return indices; }
 		public void UnlockVertexBuffer() { }
 		public void UnlockIndexBuffer() { }
+		public void Dispose() { }
 
 		/// <summary>
 		/// Draws the faces of one material.
