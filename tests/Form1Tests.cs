@@ -132,10 +132,10 @@ namespace Earth3D.Tests
 				Assert.Equal(10, Get(form, "spinY"));
 
 				Call(form, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, 120));
-				Assert.Equal(8.8, (float)Get(form, "c"), 4);
+				Assert.Equal(8.8, (float)Get(form, "cameraDistance"), 4);
 				for (int i = 0; i < 20; i++)
 					Call(form, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 0, 0, -120));
-				Assert.Equal(2, (float)Get(form, "c"));
+				Assert.Equal(2, (float)Get(form, "cameraDistance"));
 			}
 		}
 
